@@ -17,6 +17,7 @@ using Size = System.Windows.Size;
 using Color = System.Windows.Media.Color;
 using Brushes = System.Windows.Media.Brushes;
 using Pen = System.Windows.Media.Pen;
+using ModifierKeys = System.Windows.Input.ModifierKeys;
 
 namespace LightSnap;
 
