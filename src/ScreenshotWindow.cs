@@ -384,6 +384,7 @@ public class ScreenshotWindow : Window
             Activate();
             Cursor = Cursors.SizeAll;
             if (_cap == null) { LogService.Error("Capture returned null bitmap", null, "EnterA"); Close(); return; }
+            if (_cfg.CopyDirectly) { Confirm(); return; }
             LTB();
             CompositionTarget.Rendering += OnFrame;
             InvalidateVisual();
