@@ -60,7 +60,8 @@ public class ScreenshotWindow : Window
     private double _dpiX = 1, _dpiY = 1;
     private const int Er = 12;
 
-    private struct A { public Annotation D; public int I; }
+    // At is the index an eraser took the entry from; null when the entry added it.
+    private struct A { public Annotation D; public int I; public int? At; }
     private struct TB {
         public Rect B; public int K; public string? L;
         public AnnotationType? AT; public Color? C; public double? TH;
@@ -564,18 +565,19 @@ public class ScreenshotWindow : Window
         // Scans from the end so the most recently added overlapping annotation is removed first.
         // Only one is removed per call, and the removed entry goes onto the undo stack.
         for (int i = _as.Count - 1; i >= 0; i--)
-            if (_as[i].D.Bounds.IntersectsWith(er)) { var x = _as[i]; _as.RemoveAt(i); _un.Push(x); _re.Clear(); break; }
+            if (_as[i].D.Bounds.IntersectsWith(er)) { var x = _as[i]; _as.RemoveAt(i); _un.Push(new A { D = x.D, I = x.I, At = i }); _re.Clear(); break; }
         InvalidateVisual();
     }
     /// <summary>
-    /// Undo removes by id, not by value, so it finds the entry even after frame moves have replaced
-    /// its Bounds and Points.
+    /// Undo removes an added entry by id, not by value, so it finds the entry even after frame moves
+    /// have replaced its Bounds and Points. An erased entry is put back where it was.
     /// </summary>
     private void Undo()
     {
         if (_un.Count == 0) return;
         var x = _un.Pop();
-        _as.RemoveAll(a => a.I == x.I);
+        if (x.At is int at) _as.Insert(at, new A { D = x.D, I = x.I });
+        else _as.RemoveAll(a => a.I == x.I);
         _re.Push(x);
         InvalidateVisual();
     }
@@ -583,7 +585,8 @@ public class ScreenshotWindow : Window
     {
         if (_re.Count == 0) return;
         var x = _re.Pop();
-        _as.Add(x);
+        if (x.At != null) _as.RemoveAll(a => a.I == x.I);
+        else _as.Add(x);
         _un.Push(x);
         InvalidateVisual();
     }
@@ -633,7 +636,7 @@ public class ScreenshotWindow : Window
             }
         }
         catch (Exception e) { LogService.Error("Save", e, "Save"); }
-        finally { if (Saved) Close(); }
+        finally { if (Saved) { LeaveA(); Close(); } }
     }
     /// <summary>
     /// Positions the modal input dialog in screen coordinates by adding the window's origin. The
@@ -744,7 +747,8 @@ public class ScreenshotWindow : Window
         double a = Math.Atan2(ey - sy, ex - sx); const int l = 14;
         float x1 = ex - l * (float)Math.Cos(a - Math.PI / 6), y1 = ey - l * (float)Math.Sin(a - Math.PI / 6);
         float x2 = ex - l * (float)Math.Cos(a + Math.PI / 6), y2 = ey - l * (float)Math.Sin(a + Math.PI / 6);
-        g.FillPolygon(new System.Drawing.SolidBrush(c), new[] { new DrawingPoint(ex, ey), new DrawingPoint(x1, y1), new DrawingPoint(x2, y2) });
+        using var br = new System.Drawing.SolidBrush(c);
+        g.FillPolygon(br, new[] { new DrawingPoint(ex, ey), new DrawingPoint(x1, y1), new DrawingPoint(x2, y2) });
     }
 
     private static System.Windows.Media.Imaging.BitmapSource BSrc(Bitmap bmp)
@@ -899,17 +903,19 @@ public class ScreenshotWindow : Window
     private void DoR(Point p)
     {
         var r = _sr; const double mn = 10;
+        // The far edges are read before Width or Height changes, so they stay fixed.
+        double right = r.Right, bottom = r.Bottom;
         p = new Point(Math.Max(0, Math.Min(Width, p.X)), Math.Max(0, Math.Min(Height, p.Y)));
         switch (_dm)
         {
             case Dr.ES: r.Width = Math.Max(mn, p.X - r.X); break;
-            case Dr.WS: r.Width = Math.Max(mn, r.Right - p.X); r.X = Math.Min(p.X, r.Right - mn); break;
+            case Dr.WS: r.Width = Math.Max(mn, right - p.X); r.X = Math.Min(p.X, right - mn); break;
             case Dr.SS: r.Height = Math.Max(mn, p.Y - r.Y); break;
-            case Dr.NS: r.Height = Math.Max(mn, r.Bottom - p.Y); r.Y = Math.Min(p.Y, r.Bottom - mn); break;
-            case Dr.NES: r.Width = Math.Max(mn, p.X - r.X); r.Height = Math.Max(mn, r.Bottom - p.Y); r.Y = Math.Min(p.Y, r.Bottom - mn); break;
-            case Dr.NWS: r.Width = Math.Max(mn, r.Right - p.X); r.X = Math.Min(p.X, r.Right - mn); r.Height = Math.Max(mn, r.Bottom - p.Y); r.Y = Math.Min(p.Y, r.Bottom - mn); break;
+            case Dr.NS: r.Height = Math.Max(mn, bottom - p.Y); r.Y = Math.Min(p.Y, bottom - mn); break;
+            case Dr.NES: r.Width = Math.Max(mn, p.X - r.X); r.Height = Math.Max(mn, bottom - p.Y); r.Y = Math.Min(p.Y, bottom - mn); break;
+            case Dr.NWS: r.Width = Math.Max(mn, right - p.X); r.X = Math.Min(p.X, right - mn); r.Height = Math.Max(mn, bottom - p.Y); r.Y = Math.Min(p.Y, bottom - mn); break;
             case Dr.SES: r.Width = Math.Max(mn, p.X - r.X); r.Height = Math.Max(mn, p.Y - r.Y); break;
-            case Dr.SWS: r.Width = Math.Max(mn, r.Right - p.X); r.X = Math.Min(p.X, r.Right - mn); r.Height = Math.Max(mn, p.Y - r.Y); break;
+            case Dr.SWS: r.Width = Math.Max(mn, right - p.X); r.X = Math.Min(p.X, right - mn); r.Height = Math.Max(mn, p.Y - r.Y); break;
         }
         _sr = r;
     }
