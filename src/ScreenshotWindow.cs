@@ -29,40 +29,40 @@ public class ScreenshotWindow : Window
 {
     [DllImport("gdi32.dll")] private static extern bool DeleteObject(nint hObject);
 
-    private Mode _m = Mode.Select;
-    private Point _s0, _s1;
+    private Mode _mode = Mode.Select;
+    private Point _selectStart, _selectEnd;
     private Rect _sr;
-    private bool _sd, _mv, _rs;
-    private Point _mo;
+    private bool _selecting, _moving, _resizing;
+    private Point _lastPoint;
     
     private const double Ed = 8;
     private enum Dr { N, M, NS, SS, ES, WS, NES, NWS, SES, SWS }
     private enum Mode { Select, Annotate }
     private Rect _selectConfirm, _selectCancel;
-    private Dr _dm;
+    private Dr _dragMode;
     private Bitmap? _cap;
-    private List<A> _as = new();
-    private Stack<A> _un = new(), _re = new();
-    private int _aid;
+    private List<Entry> _annotations = new();
+    private Stack<Entry> _undo = new(), _redo = new();
+    private int _nextId;
     private int _enterGuard;
-    private Color _c = Colors.Red;
-    private double _th = 2;
-    private bool _dr;
+    private Color _color = Colors.Red;
+    private double _thickness = 2;
+    private bool _drawing;
     private Point _d0, _d1, _a0, _a1;
-    private List<Point> _fp = new();
+    private List<Point> _freePoints = new();
     private bool _frameMoveTool = true;
     private bool _frameMoving;
     private Point _frameMoveOrigin;
-    private Rect _tr;
-    private List<TB> _tbs = new();
-    private AnnotationType _t = AnnotationType.Rectangle;
+    private Rect _toolbarRect;
+    private List<ToolbarButton> _toolbarButtons = new();
+    private AnnotationType _tool = AnnotationType.Rectangle;
     private AppSettings _cfg;
     private double _dpiX = 1, _dpiY = 1;
-    private const int Er = 12;
+    private const int EraserRadius = 12;
 
     // At is the index an eraser took the entry from; null when the entry added it.
-    private struct A { public Annotation D; public int I; public int? At; }
-    private struct TB {
+    private struct Entry { public Annotation Annotation; public int Id; public int? At; }
+    private struct ToolbarButton {
         public Rect B; public int K; public string? L;
         public AnnotationType? AT; public Color? C; public double? TH;
     }
@@ -84,25 +84,25 @@ public class ScreenshotWindow : Window
         Height = SystemParameters.VirtualScreenHeight;
         MouseLeftButtonDown += (_, e) => {
             var p = e.GetPosition(this);
-            if (_m == Mode.Annotate) AMD(p);
-            else SMD(p, e.ClickCount);
+            if (_mode == Mode.Annotate) AnnotateMouseDown(p);
+            else SelectMouseDown(p, e.ClickCount);
         };
         MouseMove += (_, e) => {
             var p = e.GetPosition(this);
-            if (_m == Mode.Annotate) AMM(p);
-            else SMM(p);
+            if (_mode == Mode.Annotate) AnnotateMouseMove(p);
+            else SelectMouseMove(p);
         };
         MouseLeftButtonUp += (_, e) => {
             var p = e.GetPosition(this);
-            if (_m == Mode.Annotate) AMU(p);
-            else SMU(p);
+            if (_mode == Mode.Annotate) AnnotateMouseUp(p);
+            else SelectMouseUp(p);
         };
         KeyDown += (_, e) => {
             // Escape in Annotate also unhooks the per-frame repaint before closing. Enter in
             // Select needs a valid selection first.
-            if (e.Key == Key.Escape) { if (_m == Mode.Annotate) Cancel(); else Close(); }
-            else if (e.Key == Key.Enter && _m == Mode.Annotate) Confirm();
-            else if (e.Key == Key.Enter && _m == Mode.Select && HasSelection) EnterA();
+            if (e.Key == Key.Escape) { if (_mode == Mode.Annotate) Cancel(); else Close(); }
+            else if (e.Key == Key.Enter && _mode == Mode.Annotate) Confirm();
+            else if (e.Key == Key.Enter && _mode == Mode.Select && HasSelection) EnterAnnotate();
             else if (e.Key == Key.Z && Keyboard.Modifiers == ModifierKeys.Control) Undo();
             else if (e.Key == Key.Y && Keyboard.Modifiers == ModifierKeys.Control) Redo();
         };
@@ -112,10 +112,10 @@ public class ScreenshotWindow : Window
     protected override void OnRender(DrawingContext dc)
     {
         base.OnRender(dc);
-        if (_m == Mode.Select) RSel(dc); else RAnn(dc);
+        if (_mode == Mode.Select) RenderSelect(dc); else RenderAnnotate(dc);
     }
 
-    private void RSel(DrawingContext dc)
+    private void RenderSelect(DrawingContext dc)
     {
         if (_sr.Width <= 0 || _sr.Height <= 0)
         {
@@ -165,8 +165,8 @@ public class ScreenshotWindow : Window
 
     /// <summary>
     /// The button pair is right-aligned under the selection and clamped inside the window. It flips
-    /// above the selection when there is no room below. The stored rects drive hit testing in SMD,
-    /// so they are valid only after a render.
+    /// above the selection when there is no room below. The stored rects drive hit testing in
+    /// SelectMouseDown, so they are valid only after a render.
     /// </summary>
     private void DrawSelectionActions(DrawingContext dc)
     {
@@ -192,13 +192,13 @@ public class ScreenshotWindow : Window
     /// Flat will export, including mosaic. Any exception is logged rather than thrown from
     /// OnRender.
     /// </summary>
-    private void RAnn(DrawingContext dc)
+    private void RenderAnnotate(DrawingContext dc)
     {
         if (_cap == null) return;
         try
         {
             var flat = Flat();
-            var bmpSrc = BSrc(flat);
+            var bmpSrc = ToBitmapSource(flat);
             bmpSrc.Freeze();
             flat.Dispose();
             dc.DrawImage(bmpSrc, new Rect(_sr.X, _sr.Y, _sr.Width, _sr.Height));
@@ -211,12 +211,12 @@ public class ScreenshotWindow : Window
                 dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromArgb(190, 35, 100, 190)), null, hintRect, 4, 4);
                 dc.DrawText(hint, new Point(hintRect.X + 8, hintRect.Y + 3));
             }
-            if (_dr) RPreview(dc);
-            RTB(dc);
+            if (_drawing) RenderPreview(dc);
+            RenderToolbar(dc);
         }
         catch (Exception ex)
         {
-            LogService.Error("RAnn render failed", ex, "RAnn");
+            LogService.Error("RenderAnnotate render failed", ex, "RenderAnnotate");
         }
     }
 
@@ -234,10 +234,10 @@ public class ScreenshotWindow : Window
             dc.DrawRectangle(Brushes.White, pen, new Rect(p.X - 4, p.Y - 4, 8, 8));
     }
 
-    private void RPreview(DrawingContext dc)
+    private void RenderPreview(DrawingContext dc)
     {
-        var pen = new Pen(new SolidColorBrush(_c), _th);
-        switch (_t)
+        var pen = new Pen(new SolidColorBrush(_color), _thickness);
+        switch (_tool)
         {
             case AnnotationType.Rectangle:
                 if (Math.Abs(_d1.X - _d0.X) > 1 && Math.Abs(_d1.Y - _d0.Y) > 1)
@@ -255,13 +255,13 @@ public class ScreenshotWindow : Window
                 { dc.DrawLine(pen, _a0, _a1); DrawArrowheadWpf(dc, pen, _a0, _a1); }
                 break;
             case AnnotationType.FreeDraw:
-                if (_fp.Count > 1)
+                if (_freePoints.Count > 1)
                 {
                     var geom = new StreamGeometry();
                     using (var ctx = geom.Open())
                     {
-                        ctx.BeginFigure(_fp[0], false, false);
-                        ctx.PolyLineTo(_fp.Skip(1).ToList(), true, false);
+                        ctx.BeginFigure(_freePoints[0], false, false);
+                        ctx.PolyLineTo(_freePoints.Skip(1).ToList(), true, false);
                     }
                     geom.Freeze();
                     dc.DrawGeometry(null, pen, geom);
@@ -296,14 +296,14 @@ public class ScreenshotWindow : Window
     /// Buttons are drawn by kind. Tool, frame-move and thickness buttons are highlighted when they
     /// match the current state, and colour swatches get a thicker ring when selected.
     /// </summary>
-    private void RTB(DrawingContext dc)
+    private void RenderToolbar(DrawingContext dc)
     {
-        dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromRgb(40, 40, 56)), new Pen(new SolidColorBrush(Color.FromRgb(60, 60, 80)), 1), _tr, 6, 6);
-        foreach (var b in _tbs)
+        dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromRgb(40, 40, 56)), new Pen(new SolidColorBrush(Color.FromRgb(60, 60, 80)), 1), _toolbarRect, 6, 6);
+        foreach (var b in _toolbarButtons)
         {
             if (b.K == 0)
             {
-                bool activeTool = b.AT != null && _t == b.AT;
+                bool activeTool = b.AT != null && _tool == b.AT;
                 if (activeTool)
                     dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromRgb(70, 130, 220)), null, b.B, 4, 4);
                 var tt = TX(b.L ?? "?", 11);
@@ -318,12 +318,12 @@ public class ScreenshotWindow : Window
             }
             else if (b.K == 1)
             {
-                var cc = b.C ?? Colors.White; bool sel = _c == cc;
+                var cc = b.C ?? Colors.White; bool sel = _color == cc;
                 dc.DrawEllipse(new SolidColorBrush(cc), new Pen(Brushes.White, sel ? 2 : .5), new Point(b.B.X + b.B.Width / 2, b.B.Y + b.B.Height / 2), 7, 7);
             }
             else if (b.K == 7)
             {
-                if (b.TH.HasValue && Math.Abs(_th - b.TH.Value) < 0.1)
+                if (b.TH.HasValue && Math.Abs(_thickness - b.TH.Value) < 0.1)
                     dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromRgb(70, 130, 220)), null, b.B, 4, 4);
                 var tt = TX(b.L ?? "?", 11);
                 dc.DrawText(tt, new Point(b.B.X + (b.B.Width - tt.Width) / 2, b.B.Y + (b.B.Height - tt.Height) / 2));
@@ -356,7 +356,7 @@ public class ScreenshotWindow : Window
     private static FormattedText TX(string s, double z) =>
         new(s, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), z, Brushes.White, 1);
 
-    private void EnterA()
+    private void EnterAnnotate()
     {
         // Dispatcher.Invoke below pumps messages, so a second Enter or a second click could call
         // back in here while the first call is still running. The flag turns that nested call into
@@ -364,7 +364,7 @@ public class ScreenshotWindow : Window
         if (Interlocked.CompareExchange(ref _enterGuard, 1, 0) != 0) return;
         try
         {
-            _m = Mode.Annotate;
+            _mode = Mode.Annotate;
             var (dx, dy) = GetDpiScale();
             _dpiX = dx; _dpiY = dy;
             // ВАЖНО: ScreenshotWindow не должен попадать в GDI-захват,
@@ -384,74 +384,74 @@ public class ScreenshotWindow : Window
             Visibility = Visibility.Visible;
             Activate();
             Cursor = Cursors.SizeAll;
-            if (_cap == null) { LogService.Error("Capture returned null bitmap", null, "EnterA"); Close(); return; }
+            if (_cap == null) { LogService.Error("Capture returned null bitmap", null, "EnterAnnotate"); Close(); return; }
             if (_cfg.CopyDirectly) { Confirm(); return; }
-            LTB();
+            LayoutToolbar();
             CompositionTarget.Rendering += OnFrame;
             InvalidateVisual();
         }
-        catch (Exception e) { LogService.Error("EnterA", e, "EnterA"); try { Visibility = Visibility.Visible; } catch { } Close(); }
+        catch (Exception e) { LogService.Error("EnterAnnotate", e, "EnterAnnotate"); try { Visibility = Visibility.Visible; } catch { } Close(); }
         finally { _enterGuard = 0; }
     }
 
     /// <summary>
     /// While annotating, this repaints on every composition frame.
     /// </summary>
-    private void OnFrame(object? s, EventArgs e) { if (_m == Mode.Annotate) InvalidateVisual(); }
+    private void OnFrame(object? s, EventArgs e) { if (_mode == Mode.Annotate) InvalidateVisual(); }
     /// <summary>
     /// Rendering is a static event. It must be unsubscribed before closing, or the handler keeps
     /// this window reachable.
     /// </summary>
-    private void LeaveA() { CompositionTarget.Rendering -= OnFrame; }
+    private void LeaveAnnotate() { CompositionTarget.Rendering -= OnFrame; }
 
     /// <summary>
     /// The order matters: the action buttons come before resize and move hit tests, and a
     /// double-click inside confirms. The button rects are the ones laid out by the last render.
     /// </summary>
-    private void SMD(Point p, int clickCount)
+    private void SelectMouseDown(Point p, int clickCount)
     {
-        if (HasSelection && _selectConfirm.Contains(p)) { EnterA(); return; }
+        if (HasSelection && _selectConfirm.Contains(p)) { EnterAnnotate(); return; }
         if (HasSelection && _selectCancel.Contains(p)) { Close(); return; }
-        if (HasSelection && clickCount >= 2 && _sr.Contains(p)) { EnterA(); return; }
-        if (!_sd && HasSelection)
+        if (HasSelection && clickCount >= 2 && _sr.Contains(p)) { EnterAnnotate(); return; }
+        if (!_selecting && HasSelection)
         {
-            _dm = RM(p);
-            if (_dm == Dr.M) { _mv = true; _mo = p; Cursor = Cursors.SizeAll; CaptureMouse(); return; }
-            if (_dm != Dr.N) { _rs = true; _mo = p; UpdateSelectionCursor(_dm); CaptureMouse(); return; }
+            _dragMode = HitTest(p);
+            if (_dragMode == Dr.M) { _moving = true; _lastPoint = p; Cursor = Cursors.SizeAll; CaptureMouse(); return; }
+            if (_dragMode != Dr.N) { _resizing = true; _lastPoint = p; UpdateSelectionCursor(_dragMode); CaptureMouse(); return; }
         }
         // Any other press starts a new selection from scratch, which discards the current one.
-        _sd = true; _s0 = p; _sr = new Rect(p, new Size(0, 0)); CaptureMouse();
+        _selecting = true; _selectStart = p; _sr = new Rect(p, new Size(0, 0)); CaptureMouse();
     }
-    private void SMM(Point p)
+    private void SelectMouseMove(Point p)
     {
         // Moving keeps the selection size fixed and clamps the origin, so the rectangle stays
         // inside the window.
-        if (_sd) { _s1 = p; _sr = new Rect(Math.Min(_s0.X, _s1.X), Math.Min(_s0.Y, _s1.Y), Math.Abs(_s1.X - _s0.X), Math.Abs(_s1.Y - _s0.Y)); InvalidateVisual(); }
-        else if (_mv) { double dx = p.X - _mo.X; double dy = p.Y - _mo.Y; _sr = new Rect(Math.Max(0, Math.Min(Width - _sr.Width, _sr.X + dx)), Math.Max(0, Math.Min(Height - _sr.Height, _sr.Y + dy)), _sr.Width, _sr.Height); _mo = p; InvalidateVisual(); }
-        else if (_rs) { DoR(p); _mo = p; InvalidateVisual(); }
+        if (_selecting) { _selectEnd = p; _sr = new Rect(Math.Min(_selectStart.X, _selectEnd.X), Math.Min(_selectStart.Y, _selectEnd.Y), Math.Abs(_selectEnd.X - _selectStart.X), Math.Abs(_selectEnd.Y - _selectStart.Y)); InvalidateVisual(); }
+        else if (_moving) { double dx = p.X - _lastPoint.X; double dy = p.Y - _lastPoint.Y; _sr = new Rect(Math.Max(0, Math.Min(Width - _sr.Width, _sr.X + dx)), Math.Max(0, Math.Min(Height - _sr.Height, _sr.Y + dy)), _sr.Width, _sr.Height); _lastPoint = p; InvalidateVisual(); }
+        else if (_resizing) { ResizeSelection(p); _lastPoint = p; InvalidateVisual(); }
         else if (HasSelection)
         {
             if (_selectConfirm.Contains(p) || _selectCancel.Contains(p)) { Cursor = Cursors.Hand; }
-            else { UpdateSelectionCursor(RM(p)); }
+            else { UpdateSelectionCursor(HitTest(p)); }
         }
         else Cursor = Cursors.Cross;
     }
-    private void SMU(Point p)
+    private void SelectMouseUp(Point p)
     {
         ReleaseMouseCapture();
         // A drag that ends smaller than Ed on either side clears the selection completely.
-        if (_sd) { _sd = false; if (!HasSelection) _sr = new Rect(0, 0, 0, 0); InvalidateVisual(); }
-        _mv = _rs = false;
-        if (HasSelection) UpdateSelectionCursor(RM(p));
+        if (_selecting) { _selecting = false; if (!HasSelection) _sr = new Rect(0, 0, 0, 0); InvalidateVisual(); }
+        _moving = _resizing = false;
+        if (HasSelection) UpdateSelectionCursor(HitTest(p));
         else Cursor = Cursors.Cross;
     }
     /// <summary>
     /// Toolbar hits are checked first, and a click on any toolbar item, even an inert one, ends
     /// here. Drawing starts only inside the selection.
     /// </summary>
-    private void AMD(Point p)
+    private void AnnotateMouseDown(Point p)
     {
-        foreach (var b in _tbs)
+        foreach (var b in _toolbarButtons)
             if (b.B.Contains(p))
             {
                 if (b.K == 5) { Confirm(); return; }
@@ -460,9 +460,9 @@ public class ScreenshotWindow : Window
                 if (b.K == 2) { Undo(); return; }
                 if (b.K == 3) { Redo(); return; }
                 if (b.K == 8) { _frameMoveTool = true; Cursor = Cursors.SizeAll; InvalidateVisual(); return; }
-                if (b.K == 0 && b.AT != null) { _frameMoveTool = false; _t = b.AT.Value; Cursor = Cursors.Cross; InvalidateVisual(); return; }
-                if (b.K == 1 && b.C != null) { _c = b.C.Value; InvalidateVisual(); return; }
-                if (b.K == 7 && b.TH != null) { _th = b.TH.Value; InvalidateVisual(); return; }
+                if (b.K == 0 && b.AT != null) { _frameMoveTool = false; _tool = b.AT.Value; Cursor = Cursors.Cross; InvalidateVisual(); return; }
+                if (b.K == 1 && b.C != null) { _color = b.C.Value; InvalidateVisual(); return; }
+                if (b.K == 7 && b.TH != null) { _thickness = b.TH.Value; InvalidateVisual(); return; }
                 return;
             }
         if (!_sr.Contains(p)) return;
@@ -474,26 +474,26 @@ public class ScreenshotWindow : Window
             CaptureMouse();
             return;
         }
-        if (_t == AnnotationType.Eraser) { Ers(p); return; }
-        if (_t == AnnotationType.Text) { TP(p); return; }
-        _dr = true; _d0 = _d1 = p; _a0 = _a1 = p;
-        _fp.Clear(); _fp.Add(p);
+        if (_tool == AnnotationType.Eraser) { Erase(p); return; }
+        if (_tool == AnnotationType.Text) { PlaceText(p); return; }
+        _drawing = true; _d0 = _d1 = p; _a0 = _a1 = p;
+        _freePoints.Clear(); _freePoints.Add(p);
     }
-    private void AMM(Point p)
+    private void AnnotateMouseMove(Point p)
     {
         if (_frameMoving) { MoveConfirmedFrame(p); return; }
-        // The eraser acts on every move while the button is down, without a _dr drag state.
-        if (_t == AnnotationType.Eraser && Mouse.LeftButton == MouseButtonState.Pressed) { Ers(p); return; }
-        if (!_dr)
+        // The eraser acts on every move while the button is down, without a _drawing drag state.
+        if (_tool == AnnotationType.Eraser && Mouse.LeftButton == MouseButtonState.Pressed) { Erase(p); return; }
+        if (!_drawing)
         {
             Cursor = _frameMoveTool && _sr.Contains(p) ? Cursors.SizeAll : Cursors.Cross;
             return;
         }
         _d1 = p; _a1 = p;
-        if (_t == AnnotationType.FreeDraw) _fp.Add(p);
+        if (_tool == AnnotationType.FreeDraw) _freePoints.Add(p);
         InvalidateVisual();
     }
-    private void AMU(Point p)
+    private void AnnotateMouseUp(Point p)
     {
         if (_frameMoving)
         {
@@ -502,25 +502,25 @@ public class ScreenshotWindow : Window
             Cursor = _frameMoveTool && _sr.Contains(p) ? Cursors.SizeAll : Cursors.Cross;
             return;
         }
-        if (_t == AnnotationType.Eraser) return;
-        if (!_dr) return;
-        _dr = false;
-        var an = new Annotation { Type = _t, Color = _c, Thickness = _th, MosaicCellSize = 10 };
+        if (_tool == AnnotationType.Eraser) return;
+        if (!_drawing) return;
+        _drawing = false;
+        var an = new Annotation { Type = _tool, Color = _color, Thickness = _thickness, MosaicCellSize = 10 };
         // An arrow keeps its ordered start and end, because its bounds alone lose the direction.
-        if (_t == AnnotationType.Arrow)
+        if (_tool == AnnotationType.Arrow)
         { an.Points = new List<Point> { _a0, _a1 }; an.Bounds = new Rect(Math.Min(_a0.X, _a1.X), Math.Min(_a0.Y, _a1.Y), Math.Abs(_a1.X - _a0.X), Math.Abs(_a1.Y - _a0.Y)); }
         else
             an.Bounds = new Rect(Math.Min(_d0.X, _d1.X), Math.Min(_d0.Y, _d1.Y), Math.Abs(_d1.X - _d0.X), Math.Abs(_d1.Y - _d0.Y));
-        if (_t == AnnotationType.FreeDraw) an.Points = new List<Point>(_fp);
+        if (_tool == AnnotationType.FreeDraw) an.Points = new List<Point>(_freePoints);
         // Clicks without a drag are dropped. An arrow needs at least 3 units along one axis, and
         // shapes and mosaic need at least 2 on both axes. Freehand is always kept.
-        if ((_t == AnnotationType.Arrow && Math.Abs(an.Bounds.Width) < 3 && Math.Abs(an.Bounds.Height) < 3) ||
-            ((_t != AnnotationType.Arrow && _t != AnnotationType.FreeDraw) && (an.Bounds.Width < 2 || an.Bounds.Height < 2))) return;
-        // Both copies share the same Annotation and the same id; _aid - 1 is the id just assigned.
+        if ((_tool == AnnotationType.Arrow && Math.Abs(an.Bounds.Width) < 3 && Math.Abs(an.Bounds.Height) < 3) ||
+            ((_tool != AnnotationType.Arrow && _tool != AnnotationType.FreeDraw) && (an.Bounds.Width < 2 || an.Bounds.Height < 2))) return;
+        // Both copies share the same Annotation and the same id; _nextId - 1 is the id just assigned.
         // A new action clears the redo history.
-        _as.Add(new A { D = an, I = _aid++ });
-        _un.Push(new A { D = an, I = _aid - 1 });
-        _re.Clear();
+        _annotations.Add(new Entry { Annotation = an, Id = _nextId++ });
+        _undo.Push(new Entry { Annotation = an, Id = _nextId - 1 });
+        _redo.Clear();
         InvalidateVisual();
     }
     private void MoveConfirmedFrame(Point p)
@@ -539,17 +539,17 @@ public class ScreenshotWindow : Window
         if (Math.Abs(deltaX) < 0.01 && Math.Abs(deltaY) < 0.01) return;
 
         _sr = new Rect(clampedX, clampedY, _sr.Width, _sr.Height);
-        // Annotation is shared by reference between the A copies in _as, _un and _re, so one
-        // object can sit in several collections. The set makes sure each one is shifted exactly
-        // once.
+        // Annotation is shared by reference between the Entry copies in _annotations, _undo and
+        // _redo, so one object can sit in several collections. The set makes sure each one is
+        // shifted exactly once.
         var moved = new HashSet<Annotation>();
-        foreach (var item in _as)
-            if (moved.Add(item.D)) TranslateAnnotation(item.D, deltaX, deltaY);
-        foreach (var item in _un)
-            if (moved.Add(item.D)) TranslateAnnotation(item.D, deltaX, deltaY);
-        foreach (var item in _re)
-            if (moved.Add(item.D)) TranslateAnnotation(item.D, deltaX, deltaY);
-        LTB();
+        foreach (var item in _annotations)
+            if (moved.Add(item.Annotation)) TranslateAnnotation(item.Annotation, deltaX, deltaY);
+        foreach (var item in _undo)
+            if (moved.Add(item.Annotation)) TranslateAnnotation(item.Annotation, deltaX, deltaY);
+        foreach (var item in _redo)
+            if (moved.Add(item.Annotation)) TranslateAnnotation(item.Annotation, deltaX, deltaY);
+        LayoutToolbar();
         InvalidateVisual();
     }
 
@@ -559,13 +559,13 @@ public class ScreenshotWindow : Window
         if (annotation.Points != null)
             annotation.Points = annotation.Points.Select(point => new Point(point.X + dx, point.Y + dy)).ToList();
     }
-    private void Ers(Point p)
+    private void Erase(Point p)
     {
-        var er = new Rect(p.X - Er, p.Y - Er, Er * 2, Er * 2);
+        var er = new Rect(p.X - EraserRadius, p.Y - EraserRadius, EraserRadius * 2, EraserRadius * 2);
         // Scans from the end so the most recently added overlapping annotation is removed first.
         // Only one is removed per call, and the removed entry goes onto the undo stack.
-        for (int i = _as.Count - 1; i >= 0; i--)
-            if (_as[i].D.Bounds.IntersectsWith(er)) { var x = _as[i]; _as.RemoveAt(i); _un.Push(new A { D = x.D, I = x.I, At = i }); _re.Clear(); break; }
+        for (int i = _annotations.Count - 1; i >= 0; i--)
+            if (_annotations[i].Annotation.Bounds.IntersectsWith(er)) { var x = _annotations[i]; _annotations.RemoveAt(i); _undo.Push(new Entry { Annotation = x.Annotation, Id = x.Id, At = i }); _redo.Clear(); break; }
         InvalidateVisual();
     }
     /// <summary>
@@ -574,20 +574,20 @@ public class ScreenshotWindow : Window
     /// </summary>
     private void Undo()
     {
-        if (_un.Count == 0) return;
-        var x = _un.Pop();
-        if (x.At is int at) _as.Insert(at, new A { D = x.D, I = x.I });
-        else _as.RemoveAll(a => a.I == x.I);
-        _re.Push(x);
+        if (_undo.Count == 0) return;
+        var x = _undo.Pop();
+        if (x.At is int at) _annotations.Insert(at, new Entry { Annotation = x.Annotation, Id = x.Id });
+        else _annotations.RemoveAll(a => a.Id == x.Id);
+        _redo.Push(x);
         InvalidateVisual();
     }
     private void Redo()
     {
-        if (_re.Count == 0) return;
-        var x = _re.Pop();
-        if (x.At != null) _as.RemoveAll(a => a.I == x.I);
-        else _as.Add(x);
-        _un.Push(x);
+        if (_redo.Count == 0) return;
+        var x = _redo.Pop();
+        if (x.At != null) _annotations.RemoveAll(a => a.Id == x.Id);
+        else _annotations.Add(x);
+        _undo.Push(x);
         InvalidateVisual();
     }
     /// <summary>
@@ -599,7 +599,7 @@ public class ScreenshotWindow : Window
     {
         try
         {
-            LeaveA();
+            LeaveAnnotate();
             using var flat = Flat();
             try { System.Windows.Forms.Clipboard.SetImage(flat); Copied = true; }
             catch (Exception ex) { LogService.Info("Clipboard copy failed: " + ex.Message); }
@@ -608,7 +608,7 @@ public class ScreenshotWindow : Window
         catch (Exception e) { LogService.Error("Confirm", e, "Confirm"); }
         finally { Close(); }
     }
-    private void Cancel() { LeaveA(); Close(); }
+    private void Cancel() { LeaveAnnotate(); Close(); }
     /// <summary>
     /// Only a .jpg extension selects JPEG, with the configured quality; any other name is written
     /// as PNG. The window closes only after a successful save, so cancelling the dialog returns to
@@ -636,13 +636,13 @@ public class ScreenshotWindow : Window
             }
         }
         catch (Exception e) { LogService.Error("Save", e, "Save"); }
-        finally { if (Saved) { LeaveA(); Close(); } }
+        finally { if (Saved) { LeaveAnnotate(); Close(); } }
     }
     /// <summary>
     /// Positions the modal input dialog in screen coordinates by adding the window's origin. The
     /// text bounds are a fixed 200x30, and that box is what the eraser tests against.
     /// </summary>
-    private void TP(Point pos)
+    private void PlaceText(Point pos)
     {
         var w = new Window { Title = "输入文字", Width = 280, Height = 170, WindowStyle = WindowStyle.ToolWindow, Left = pos.X + Left + 10, Top = pos.Y + Top + 10, Topmost = true, Owner = this };
         var sp = new StackPanel { Margin = new Thickness(10) };
@@ -652,16 +652,16 @@ public class ScreenshotWindow : Window
         sp.Children.Add(new Label { Content = "输入标注文字:" }); sp.Children.Add(tb); sp.Children.Add(ok); w.Content = sp;
         if (w.ShowDialog() == true && !string.IsNullOrWhiteSpace(tb.Text))
         {
-            var an = new Annotation { Type = AnnotationType.Text, Text = tb.Text, Bounds = new Rect(pos.X, pos.Y, 200, 30), Color = _c, FontSize = 14 };
-            _as.Add(new A { D = an, I = _aid++ });
-            _un.Push(new A { D = an, I = _aid - 1 });
-            _re.Clear();
+            var an = new Annotation { Type = AnnotationType.Text, Text = tb.Text, Bounds = new Rect(pos.X, pos.Y, 200, 30), Color = _color, FontSize = 14 };
+            _annotations.Add(new Entry { Annotation = an, Id = _nextId++ });
+            _undo.Push(new Entry { Annotation = an, Id = _nextId - 1 });
+            _redo.Clear();
             InvalidateVisual();
         }
     }
     /// <summary>
     /// Returns a new bitmap that the caller must dispose: a copy of _cap with annotations drawn in
-    /// _as order, so later items cover earlier ones. Without a capture it returns a 1x1
+    /// _annotations order, so later items cover earlier ones. Without a capture it returns a 1x1
     /// placeholder.
     /// </summary>
     private Bitmap Flat()
@@ -670,10 +670,10 @@ public class ScreenshotWindow : Window
         var bm = new Bitmap(_cap);
         using var g = Graphics.FromImage(bm);
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        foreach (var a in _as) DO(g, a.D);
+        foreach (var a in _annotations) DrawAnnotation(g, a.Annotation);
         return bm;
     }
-    private void DO(Graphics g, Annotation a)
+    private void DrawAnnotation(Graphics g, Annotation a)
     {
         var col = System.Drawing.Color.FromArgb(a.Color.A, a.Color.R, a.Color.G, a.Color.B);
         // Pen width is scaled like the coordinates, so strokes match the on-screen preview in
@@ -684,7 +684,7 @@ public class ScreenshotWindow : Window
             var s = a.Points != null && a.Points.Count >= 2 ? a.Points[0] : new Point(a.Bounds.X, a.Bounds.Y);
             var e = a.Points != null && a.Points.Count >= 2 ? a.Points[1] : new Point(a.Bounds.Right, a.Bounds.Bottom);
             int sx = (int)((s.X - _sr.X) * _dpiX), sy = (int)((s.Y - _sr.Y) * _dpiY), ex = (int)((e.X - _sr.X) * _dpiX), ey = (int)((e.Y - _sr.Y) * _dpiY);
-            g.DrawLine(p, sx, sy, ex, ey); DH(g, p.Color, sx, sy, ex, ey); return;
+            g.DrawLine(p, sx, sy, ex, ey); DrawArrowhead(g, p.Color, sx, sy, ex, ey); return;
         }
         // Annotations are stored in window DIPs. Subtracting the selection origin and scaling
         // gives bitmap pixels. Example: Bounds.X=150, _sr.X=100, scale 1.5 gives 75.
@@ -740,7 +740,7 @@ public class ScreenshotWindow : Window
             }
     }
 
-    private static void DH(Graphics g, System.Drawing.Color c, int sx, int sy, int ex, int ey)
+    private static void DrawArrowhead(Graphics g, System.Drawing.Color c, int sx, int sy, int ex, int ey)
     {
         // A zero-length arrow has no direction, so no head is drawn.
         if (ex == sx && ey == sy) return;
@@ -751,7 +751,7 @@ public class ScreenshotWindow : Window
         g.FillPolygon(br, new[] { new DrawingPoint(ex, ey), new DrawingPoint(x1, y1), new DrawingPoint(x2, y2) });
     }
 
-    private static System.Windows.Media.Imaging.BitmapSource BSrc(Bitmap bmp)
+    private static System.Windows.Media.Imaging.BitmapSource ToBitmapSource(Bitmap bmp)
     {
         // GetHbitmap creates a GDI handle that the GC does not track. It is always deleted in
         // finally, even if the conversion throws.
@@ -770,7 +770,7 @@ public class ScreenshotWindow : Window
     /// kinds: 0 is a tool, 1 a colour, 7 a thickness, 2 undo, 3 redo, 4 save, 5 confirm, 6 cancel,
     /// 8 frame move, and -1 a spacer that only advances x and gets no hit rect.
     /// </summary>
-    private void LTB()
+    private void LayoutToolbar()
     {
         // ---- уровень 1: привычный порядок инструментов ----
         var row1 = new List<(int K, string? L, AnnotationType? AT, Color? C, double? TH, double W)>
@@ -839,8 +839,8 @@ public class ScreenshotWindow : Window
         if (barTop < 0)
             barTop = _sr.Bottom + 2;
 
-        _tr = new Rect(barLeft, barTop, barW, barH);
-        _tbs.Clear();
+        _toolbarRect = new Rect(barLeft, barTop, barW, barH);
+        _toolbarButtons.Clear();
 
         for (int r = 0; r < nRows; r++)
         {
@@ -853,7 +853,7 @@ public class ScreenshotWindow : Window
                     ix += item.W;
                     continue;
                 }
-                _tbs.Add(new TB { B = new Rect(ix, iy, item.W, 30), K = item.K, L = item.L, AT = item.AT, C = item.C, TH = item.TH });
+                _toolbarButtons.Add(new ToolbarButton { B = new Rect(ix, iy, item.W, 30), K = item.K, L = item.L, AT = item.AT, C = item.C, TH = item.TH });
                 ix += item.W + itemGap;
             }
         }
@@ -874,7 +874,7 @@ public class ScreenshotWindow : Window
     /// Corners are tested before edges so a point near both resolves to a diagonal. The tolerance
     /// is Ed on either side of an edge, so points just outside the rectangle also grab it.
     /// </summary>
-    private Dr RM(Point p)
+    private Dr HitTest(Point p)
     {
         if (_sr.Width <= 0) return Dr.N;
         bool l = Math.Abs(p.X - _sr.Left) <= Ed, r = Math.Abs(p.X - _sr.Right) <= Ed;
@@ -900,13 +900,13 @@ public class ScreenshotWindow : Window
     /// stays at least 10. For west and north, the origin is capped at Right-10 or Bottom-10, so
     /// dragging past the far edge stops there instead of flipping.
     /// </summary>
-    private void DoR(Point p)
+    private void ResizeSelection(Point p)
     {
         var r = _sr; const double mn = 10;
         // The far edges are read before Width or Height changes, so they stay fixed.
         double right = r.Right, bottom = r.Bottom;
         p = new Point(Math.Max(0, Math.Min(Width, p.X)), Math.Max(0, Math.Min(Height, p.Y)));
-        switch (_dm)
+        switch (_dragMode)
         {
             case Dr.ES: r.Width = Math.Max(mn, p.X - r.X); break;
             case Dr.WS: r.Width = Math.Max(mn, right - p.X); r.X = Math.Min(p.X, right - mn); break;
