@@ -2,7 +2,7 @@ using LightSnap.Models;
 
 namespace LightSnap;
 
-public static class XCopy
+public static class AppSettingsCopy
 {
     /// <summary>
     /// Copies every setting field from s into t. HotkeyConfig gets a new instance, so changing t's
