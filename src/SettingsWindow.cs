@@ -145,7 +145,7 @@ public class SettingsWindow : Window
         // combinations arrive as system key messages.
         if (msg.message != 0x0100 && msg.message != 0x0104) return;
 
-        var keyAwt = System.Windows.Input.KeyInterop.KeyFromVirtualKey((int)msg.wParam);
+        var wpfKey = System.Windows.Input.KeyInterop.KeyFromVirtualKey((int)msg.wParam);
         var vk = (WinForms.Keys)(int)msg.wParam;
 
         // A bare modifier press is ignored, so the user can hold Ctrl/Shift/Alt/Win and then press
@@ -153,7 +153,7 @@ public class SettingsWindow : Window
         if (vk == WinForms.Keys.ControlKey || vk == WinForms.Keys.ShiftKey || vk == WinForms.Keys.Menu
             || vk == WinForms.Keys.LWin || vk == WinForms.Keys.RWin) return;
         // Escape cancels capture and puts back the hotkey that was shown before.
-        if (keyAwt == System.Windows.Input.Key.Escape) { handled = true; _capturingHotkey = false; _ = Dispatcher.Invoke(() => _hotkeyDisp.Text = Settings.ScreenshotHotkey.ToString()); return; }
+        if (wpfKey == System.Windows.Input.Key.Escape) { handled = true; _capturingHotkey = false; _ = Dispatcher.Invoke(() => _hotkeyDisp.Text = Settings.ScreenshotHotkey.ToString()); return; }
 
         var mods = ModifierKeys.None;
         if (System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Control)) mods |= ModifierKeys.Ctrl;
