@@ -853,7 +853,7 @@ public class ScreenshotWindow : Window
                     ix += item.W;
                     continue;
                 }
-                _toolbarButtons.Add(new ToolbarButton { B = new Rect(ix, iy, item.W, 30), K = item.K, L = item.L, AT = item.AT, C = item.C, TH = item.TH });
+                _toolbarButtons.Add(new ToolbarButton { B = new Rect(ix, iy, item.W, rowH), K = item.K, L = item.L, AT = item.AT, C = item.C, TH = item.TH });
                 ix += item.W + itemGap;
             }
         }
